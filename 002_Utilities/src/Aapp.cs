@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using Windows.Globalization;
 using Windows.Storage;
-using Windows.UI.Popups;
 
 namespace Utilities
 {

@@ -142,13 +142,13 @@ namespace Utilities {
         StorageFolder GetUSBBuddy(StorageFile f) {
             try {
                 var path = f.Path;
-                // The path is split at its last four backslashes. For example, in
+                // The path is split at its last four separators. For example, in
                 // "X\Miz21\A\B\f.jpg" the root segment is "Miz21", p1..p2 gives "A" and p2..p3
                 // gives "B".
-                int p3 = path.LastIndexOf('\\');
-                int p2 = path.LastIndexOf('\\', p3 - 1);
-                int p1 = path.LastIndexOf('\\', p2 - 1);
-                int p0 = path.LastIndexOf('\\', p1 - 1);
+                int p3 = path.LastIndexOf(Path.DirectorySeparatorChar);
+                int p2 = path.LastIndexOf(Path.DirectorySeparatorChar, p3 - 1);
+                int p1 = path.LastIndexOf(Path.DirectorySeparatorChar, p2 - 1);
+                int p0 = path.LastIndexOf(Path.DirectorySeparatorChar, p1 - 1);
                 var usb = FileHandler.GetUSBRoot();
                 var root = path.Substring(p0 + 1, p1 - p0 - 1);
                 // Only the two known roots map to a USB folder; any other root gives null, which

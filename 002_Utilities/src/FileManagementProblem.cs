@@ -7,7 +7,7 @@ namespace Utilities
         /// <summary>
         /// Item is expected to be a file or an empty folder; export tells which direction failed.
         /// </summary>
-        public FileManagementProblem(string message, bool export, IStorageItem2 file_or_empty_dir, StorageFolder dest)
+        public FileManagementProblem(string message, bool export, IStorageItem2 file_or_empty_dir, StorageFolder dest = null)
         {
             Message = message;
             IsExport = export;
