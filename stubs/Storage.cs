@@ -113,7 +113,7 @@ namespace Windows.Storage
         public IAsyncOperation<IReadOnlyList<IStorageItem>> GetItemsAsync() =>
             AsyncInfo.From<IReadOnlyList<IStorageItem>>(() => Folders().Concat<IStorageItem>(Files()).ToList());
 
-        /// <summary>Like the device's folders, one that still holds items is not deleted.</summary>
+        /// <summary>A folder that still holds items is not deleted: its callers delete the children first.</summary>
         public IAsyncAction DeleteAsync() => AsyncInfo.From(() =>
         {
             StorageRoot.MustExist(Directory.Exists(Path), Path);

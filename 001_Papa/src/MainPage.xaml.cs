@@ -29,6 +29,16 @@ namespace Papa
     public sealed partial class MainPage : INotifyPropertyChanged
     {                
         public static MainPage Me { get; private set; }
+        public MainPage()
+        {
+            this.InitializeComponent();
+            Me = this;
+            btns = new Dictionary<string, (Button primary, Button secondary, Button close)>();
+            Outputter += AppendOutput;
+            Loaded += MainPage_Loaded;
+            Dispatcher.AcceleratorKeyActivated += Dispatcher_AcceleratorKeyActivated;
+            Application.Current.Resuming += Current_Resuming;
+        }
         #region Helper methods       
         private void Current_Resuming(object sender, object e)
         {
@@ -303,7 +313,7 @@ namespace Papa
                 if (!doit)
                     doit = await Backup(Translate("Force Install"),
     Translate("Tried and failed to create a backup.\nDo you want to try to force the install?\nIf you continue, you may lose your calibration, logs and any unsaved techniques."));
-                if (doit) await PerformSoftwareUpdate($@"{updates.Path}\{zipname}");
+                if (doit) await PerformSoftwareUpdate(Path.Combine(updates.Path, zipname));
                 updates = null;
                 zipname = null;
             }
@@ -596,7 +606,7 @@ namespace Papa
 
                     var pm = new PackageManager();
 
-                    var uri = new Uri($@"{temp_dir.Path}\{item.Name}");
+                    var uri = new Uri(Path.Combine(temp_dir.Path, item.Name));
 
                     Outputter(this,
                         $"{string.Format(Translate("Installing {0} with dependencies:"), item.Name)}\n\t" + String.Join("\n\t", from u in update select u.Segments.LastOrDefault()));
