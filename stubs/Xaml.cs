@@ -110,14 +110,16 @@ namespace Windows.UI.Xaml
 
         public UIElement Content { get; set; }
 
+        FrameworkElement Page => (Content as Frame)?.Content as FrameworkElement;
+
         /// <summary>The buttons of the page that the window shows, dialogs left out.</summary>
-        internal IEnumerable<Button> Buttons() => ((Content as Frame)?.Content as FrameworkElement)?.Shown().OfType<Button>() ?? Enumerable.Empty<Button>();
+        internal IEnumerable<Button> Buttons() => Page?.Shown().OfType<Button>() ?? Enumerable.Empty<Button>();
 
         public void Activate()
         {
             Console.WriteLine(string.Join(" ", Buttons().Select(b => $"[{b.Content}]")));
             FocusManager.FocusFirst();
-            CoreDispatcher.Main.Post(_ => ((Content as Frame)?.Content as FrameworkElement)?.RaiseLoaded(), null);
+            CoreDispatcher.Main.Post(_ => Page?.RaiseLoaded(), null);
         }
     }
 
