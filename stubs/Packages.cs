@@ -137,14 +137,14 @@ namespace Windows.Management.Deployment
         });
 
         static IAsyncOperationWithProgress<DeploymentResult, DeploymentProgress> Deploy(Action work) =>
-            AsyncInfo.Run<DeploymentResult, DeploymentProgress>((_, progress) => Task.Run(() =>
+            AsyncInfo.Run<DeploymentResult, DeploymentProgress>((_, progress) =>
             {
                 progress.Report(new DeploymentProgress { state = DeploymentProgressState.Queued, percentage = 0 });
                 try { work(); }
-                catch (Exception e) { return new DeploymentResult(e); }
+                catch (Exception e) { return Task.FromResult(new DeploymentResult(e)); }
                 progress.Report(new DeploymentProgress { state = DeploymentProgressState.Processing, percentage = 100 });
-                return new DeploymentResult(null);
-            }));
+                return Task.FromResult(new DeploymentResult(null));
+            });
 
         /// <summary>Records the package named by its manifest's Identity, in place of any other version of that name.</summary>
         static void Install(string package)

@@ -44,7 +44,7 @@ namespace Windows.Storage.Streams
             {
                 lock (stream.data)
                 {
-                    var bytes = new byte[Math.Min(count, (ulong)stream.data.Length - Math.Min(position, (ulong)stream.data.Length))];
+                    var bytes = new byte[Math.Min(count, (ulong)stream.data.Length - position)];
                     Array.Copy(stream.data.GetBuffer(), (long)position, bytes, 0, bytes.Length);
                     position += (ulong)bytes.Length;
                     return bytes;
