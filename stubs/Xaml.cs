@@ -158,7 +158,12 @@ namespace Windows.UI.Xaml.Controls
 {
     public enum ContentDialogResult { None = 0, Primary = 1, Secondary = 2 }
 
-    public class Control : FrameworkElement { }
+    public class Control : FrameworkElement
+    {
+        /// <summary>Builds the control's template parts if they are not built yet; true if it built them.</summary>
+        public bool ApplyTemplate() => BuildTemplate();
+        internal virtual bool BuildTemplate() => false;
+    }
     public class Grid : FrameworkElement { }
     public class StackPanel : FrameworkElement { }
     public sealed class ItemCollection : List<object> { }
@@ -281,6 +286,7 @@ namespace Windows.UI.Xaml.Controls
         readonly Button close = new Button { Name = "CloseButton" };
         TaskCompletionSource<ContentDialogResult> shown;
         object focusBefore;
+        bool templated;
 
         public ContentDialog()
         {
@@ -296,13 +302,16 @@ namespace Windows.UI.Xaml.Controls
         public string CloseButtonText { get => (string)close.Content; set => close.Content = value; }
 
         internal override void AddChild(FrameworkElement child) => Content = child;
+        /// <summary>As on Windows, the buttons are in the visual tree once the template is built: when first shown, or by ApplyTemplate.</summary>
+        internal override bool BuildTemplate() => !templated && (templated = true);
         internal override IList<FrameworkElement> VisualChildren =>
-            new FrameworkElement[] { primary, secondary, close }.Concat(Content is FrameworkElement content ? new[] { content } : Array.Empty<FrameworkElement>()).ToList();
+            (templated ? new FrameworkElement[] { primary, secondary, close } : Array.Empty<FrameworkElement>()).Concat(Content is FrameworkElement content ? new[] { content } : Array.Empty<FrameworkElement>()).ToList();
         internal IEnumerable<Button> Buttons => new[] { primary, secondary, close }.Where(b => !string.IsNullOrEmpty(b.Content as string));
 
         public IAsyncOperation<ContentDialogResult> ShowAsync()
         {
             Open = this;
+            ApplyTemplate();
             shown = new TaskCompletionSource<ContentDialogResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             if (Title != null)
                 Console.WriteLine($"== {Title} ==");

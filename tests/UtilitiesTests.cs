@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Utilities;
 using Windows.Storage;
@@ -120,6 +122,38 @@ namespace Tests
             await processor.Delete(tree);
             await Drained(processor);
             Assert.False(Directory.Exists(tree.Path));
+        }
+
+        /// <summary>A UI thread that runs what is posted to it only when the test takes it.</summary>
+        sealed class HeldContext : SynchronizationContext
+        {
+            public readonly BlockingCollection<(SendOrPostCallback work, object state)> Posted = new();
+            public override void Post(SendOrPostCallback d, object state) => Posted.Add((d, state));
+        }
+
+        [Fact]
+        public void QueueTakesWhatCameWhileAPassEnded()
+        {
+            var path = Make("Documents", "Queue");
+            File.WriteAllText(Path.Combine(path, "a"), "a");
+            File.WriteAllText(Path.Combine(path, "b"), "b");
+            var folder = FileHandler.GetFolder(KnownFolders.DocumentsLibrary, "Queue");
+            var (a, b) = (FileHandler.GetFile(folder, "a"), FileHandler.GetFile(folder, "b"));
+            var processor = new BackgroundFileProcessor();
+            var before = SynchronizationContext.Current;
+            var ui = new HeldContext();
+            SynchronizationContext.SetSynchronizationContext(ui);
+            try
+            {
+                processor.Delete(a);
+                // the pass has ended and its end waits for the UI thread; b comes now
+                Assert.True(ui.Posted.TryTake(out var ended, 10000));
+                processor.Delete(b);
+                ended.work(ended.state);
+                Assert.True(SpinWait.SpinUntil(() => processor.Remain == 0, 10000));
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(before); }
+            Assert.Empty(Directory.GetFiles(path));
         }
 
         static async Task Drained(BackgroundFileProcessor processor)

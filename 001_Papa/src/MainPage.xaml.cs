@@ -35,6 +35,7 @@ namespace Papa
             Me = this;
             btns = new Dictionary<string, (Button primary, Button secondary, Button close)>();
             Outputter += AppendOutput;
+            Utilities.FileHandler.Processor.Dispatcher = Dispatcher;
             Loaded += MainPage_Loaded;
             Dispatcher.AcceleratorKeyActivated += Dispatcher_AcceleratorKeyActivated;
             Application.Current.Resuming += Current_Resuming;
@@ -76,6 +77,8 @@ namespace Papa
                     b = (null, null, null);
                 else if (!btns.TryGetValue(dlg.Name, out b))
                 {
+                    // the dialog is set before it is shown, so its template, where the buttons are, is loaded first
+                    dlg.ApplyTemplate();
                     b = (FindNamedChild(dlg, "PrimaryButton") as Button,
                                  FindNamedChild(dlg, "SecondaryButton") as Button,
                                  FindNamedChild(dlg, "CloseButton") as Button);
@@ -517,7 +520,7 @@ namespace Papa
                         using (var dr = new DataReader(stream) { InputStreamOptions = InputStreamOptions.Partial })
                         {
                             var last_size = 0UL;
-                            foreach (var f in names)
+                            foreach (var f in names.Where((item) => item.Name.EndsWith(".cab", StringComparison.OrdinalIgnoreCase)))
                             {
                                 if (f.Name.Contains("Mama")
                                     && !names.Any((item) => item.Name.Contains("Papa")))
@@ -632,9 +635,13 @@ namespace Papa
                                 Outputter(this, $"\n{Translate("Install succeeded")}");
                             }                            
                         }
-                        catch
+                        catch (OperationCanceledException)
                         {
                             Outputter(this, Translate("Install timed out, but may have succeeded."));
+                        }
+                        catch (Exception ex)
+                        {
+                            Outputter(this, string.Format(Translate("Failed to install. {0} - {1}"), ex.Message, ex.HResult));
                         }
                     }
                 }

@@ -228,14 +228,17 @@ namespace Utilities {
                         }
 
                     }).ContinueWith(async (d) => {
-                        // Entries queued after the loop finished start another pass; otherwise
-                        // Total is cleared after a 1.5 second pause so the finished count stays
-                        // visible briefly.
+                        // Entries queued after the loop finished start another pass, as this
+                        // continuation no longer counts as the worker; otherwise Total is cleared
+                        // after a 1.5 second pause so the finished count stays visible briefly,
+                        // unless a pass started during the pause is still running.
                         if (todo.Count > 0) {
+                            worker = null;
                             Kickoff();
                         } else {
                             await Task.Delay(1500);
-                            Total = 0;
+                            if (worker.IsCompleted)
+                                Total = 0;
                         }
                     }, scheduler);
                 } catch (Exception x) {

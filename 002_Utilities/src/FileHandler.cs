@@ -278,7 +278,7 @@ namespace Utilities
                 // A timeout, a missing "System.FreeSpace" value or any other failure makes this
                 // return false, so the write is treated as not fitting rather than being attempted
                 // blind.
-                try { s = t.GetAwaiter().GetResult(); }
+                try { t.Wait(deletec.Token); s = t.Result; }
                 catch (Exception e) { Log.Info("check disk space issue", e); return false; }
             }
             // Writing to local storage requires keeping 1000000000 bytes free beyond the payload,
