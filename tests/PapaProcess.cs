@@ -11,7 +11,7 @@ namespace Tests
     sealed class PapaProcess : IDisposable
     {
         static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(AppContext.BaseDirectory)));
-        internal static readonly string Program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "001_Papa", "bin", Configuration, "net10.0", "Papa.dll"));
+        internal static readonly string Program = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "Papa", "bin", Configuration, "net10.0", "Papa.dll"));
 
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
