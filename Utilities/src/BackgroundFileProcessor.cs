@@ -25,24 +25,24 @@ namespace Utilities {
 
         public bool InfoAvailable => Total > 0 || Messages.Count > 0;
 
-        int t;
+        int total;
         public int Total {
-            get { return t; }
+            get { return total; }
             set {
-                if (t != value) {
-                    t = value;
+                if (total != value) {
+                    total = value;
                     Notify(nameof(Total));
                     Notify(nameof(InfoAvailable));
                 }
             }
         }
 
-        int r;
+        int remain;
         public int Remain {
-            get { return r; }
+            get { return remain; }
             set {
-                if (r != value) {
-                    r = value;
+                if (remain != value) {
+                    remain = value;
                     Notify(nameof(Remain));
                 }
             }
@@ -200,12 +200,12 @@ namespace Utilities {
                     worker = Task.Run(async () => {
                         int i;
                         for (i = 0; i < todo.Count; i++) {
-                            (var h, var dest) = todo[i];
+                            (var item, var dest) = todo[i];
 
-                            if (h is StorageFile f)
+                            if (item is StorageFile f)
                                 await HandleFile(f, dest);
                             else
-                                await HandleDir(h as StorageFolder);
+                                await HandleDir(item as StorageFolder);
 
                             // Remain is changed on the dispatcher thread so that bound views
                             // receive the change notification on the UI thread.
@@ -286,9 +286,9 @@ namespace Utilities {
                 // file needs 20 MB free on the target.
                 if (!FileHandler.CheckDiskSpace(dest, to_usb, size * 2)) {
                     if (Dispatcher != null) {
-                        var d = string.Format(Aapp.Translate("There is not enough space left on the {0} device."), to_usb ? Aapp.Translate("USB") : Aapp.Translate("MIZ-21C"));
+                        var reason = string.Format(Aapp.Translate("There is not enough space left on the {0} device."), to_usb ? Aapp.Translate("USB") : Aapp.Translate("MIZ-21C"));
                         await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => {
-                            Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate("Cannot copy {0}:\n{1}"), f.Name, d), true, f, dest));
+                            Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate("Cannot copy {0}:\n{1}"), f.Name, reason), true, f, dest));
                         });
                     }
                     return false;
@@ -299,9 +299,9 @@ namespace Utilities {
                 if (Dispatcher != null) {
                     // Deletion problems are passed as not retryable and copy problems as
                     // retryable, matching the flags used when queueing.
-                    var d = dest == null ? "Cannot delete {0}:\n{1}" : "Cannot copy {0}:\n{1}";
+                    var format = dest == null ? "Cannot delete {0}:\n{1}" : "Cannot copy {0}:\n{1}";
                     await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => {
-                        Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate(d), f.Name, ex.Message), dest != null ? true : false, f, dest));
+                        Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate(format), f.Name, ex.Message), dest != null ? true : false, f, dest));
                     });
                 }
                 Log.Info(f.Path, ex);

@@ -39,13 +39,13 @@ namespace Utilities
             StorageFolder r = KnownFolders.RemovableDevices;
             if (r != null)
             {
-                IReadOnlyList<StorageFolder> i = await r.GetFoldersAsync();
-                if (i.Count == 0)
+                IReadOnlyList<StorageFolder> drives = await r.GetFoldersAsync();
+                if (drives.Count == 0)
                 {
                     Log.Trace("no devices found");
                     return null;
                 }
-                foreach (StorageFolder f in i)
+                foreach (StorageFolder f in drives)
                 {
                     // Read-only and locally incomplete drives are skipped, because the app folder
                     // is created on the drive and must be writable.
@@ -70,13 +70,13 @@ namespace Utilities
             if (r != null)
             {
                 // Blocking on the drive listing here has no timeout of its own.
-                IReadOnlyList<StorageFolder> i = r.GetFoldersAsync().AsTask().GetAwaiter().GetResult();
-                if (i.Count == 0)
+                IReadOnlyList<StorageFolder> drives = r.GetFoldersAsync().AsTask().GetAwaiter().GetResult();
+                if (drives.Count == 0)
                 {
                     Log.Trace($"no devices found");
                     return null;
                 }
-                foreach (StorageFolder f in i)
+                foreach (StorageFolder f in drives)
                 {
                     if (!f.Attributes.HasFlag(Windows.Storage.FileAttributes.ReadOnly) && !f.Attributes.HasFlag(Windows.Storage.FileAttributes.LocallyIncomplete))
                     {
@@ -156,15 +156,15 @@ namespace Utilities
         public static void ClearLocalDFiles()
         {
             StorageFolder documents_folder = KnownFolders.DocumentsLibrary;
-            StorageFolder miz_folder = GetFolder(documents_folder, "Data Files");
-            DeleteItem(miz_folder, true);
+            StorageFolder dfiles_folder = GetFolder(documents_folder, "Data Files");
+            DeleteItem(dfiles_folder, true);
         }
 
         public static void ClearLocalTechniques()
         {
             StorageFolder documents_folder = KnownFolders.DocumentsLibrary;
-            StorageFolder miz_folder = GetFolder(documents_folder, "Applications");
-            DeleteItem(miz_folder, true);
+            StorageFolder techniques_folder = GetFolder(documents_folder, "Applications");
+            DeleteItem(techniques_folder, true);
         }
 
         public static void RenameItem(StorageFile f, string newname)
@@ -271,14 +271,14 @@ namespace Utilities
         public static bool CheckDiskSpace(StorageFolder f, bool to_usb, ulong sz_to_write)
         {
             ulong s = 0;
-            using (CancellationTokenSource deletec = new CancellationTokenSource())
+            using (CancellationTokenSource c = new CancellationTokenSource())
             {
-                deletec.CancelAfter(TimeSpan.FromSeconds(TimeoutSeconds));
-                Task<ulong> t = Task.Run(() => GetFreeSpace(f), deletec.Token);
+                c.CancelAfter(TimeSpan.FromSeconds(TimeoutSeconds));
+                Task<ulong> t = Task.Run(() => GetFreeSpace(f), c.Token);
                 // A timeout, a missing "System.FreeSpace" value or any other failure makes this
                 // return false, so the write is treated as not fitting rather than being attempted
                 // blind.
-                try { t.Wait(deletec.Token); s = t.Result; }
+                try { t.Wait(c.Token); s = t.Result; }
                 catch (Exception e) { Log.Info("check disk space issue", e); return false; }
             }
             // Writing to local storage requires keeping 1000000000 bytes free beyond the payload,
