@@ -193,7 +193,7 @@ namespace Papa
                         else
                         {
                             launch = true;
-                            ((IAsyncInfo)cdr).Cancel();
+                            cdr.Cancel();
                         }
                         ActiveDialog = null;
                     }
@@ -561,7 +561,7 @@ namespace Papa
                                 Outputter(this, string.Format(Translate("stage returned {0}."), result.ExitCode));
                             }
                             Outputter(this, $"\n{Translate("Restart will happen automatically when complete.")}\n\n");
-                            process = ProcessLauncher.RunToCompletionAsync(app, $"-commit", opt);
+                            process = ProcessLauncher.RunToCompletionAsync(app, "-commit", opt);
                             last_size = 0;
                             do
                             {
@@ -669,8 +669,7 @@ namespace Papa
         }
         private void Dispatcher_AcceleratorKeyActivated(CoreDispatcher sender, AcceleratorKeyEventArgs args)
         {
-            if (args.EventType == CoreAcceleratorKeyEventType.KeyUp || args.EventType == CoreAcceleratorKeyEventType.SystemKeyUp
-                || args.EventType == CoreAcceleratorKeyEventType.KeyUp)
+            if (args.EventType == CoreAcceleratorKeyEventType.KeyUp || args.EventType == CoreAcceleratorKeyEventType.SystemKeyUp)
             {
                 args.Handled = true;
                 switch (args.VirtualKey)

@@ -41,7 +41,6 @@ namespace Utilities
             // English keeps a null table, so Translate returns every string unchanged.
             translation_strings = null;
             if (lang == Language.ENGLISH) return true;
-            translation_strings?.Clear();
             translation_strings = new Dictionary<string, string>();
             FileHandler.LoadLangStrings(lang, translation_strings);
             return true;

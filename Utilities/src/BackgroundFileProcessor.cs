@@ -281,7 +281,7 @@ namespace Utilities {
                 var root = await FileHandler.GetUSBRootAsync();
                 // A destination counts as USB only when its path starts with the USB root path;
                 // otherwise the message names the device itself.
-                var to_usb = root != null ? dest.Path.StartsWith(root.Path) : false;
+                var to_usb = root != null && dest.Path.StartsWith(root.Path);
                 // The space check asks for twice the file size as margin. For example, a 10 MB
                 // file needs 20 MB free on the target.
                 if (!FileHandler.CheckDiskSpace(dest, to_usb, size * 2)) {
@@ -301,7 +301,7 @@ namespace Utilities {
                     // retryable, matching the flags used when queueing.
                     var format = dest == null ? "Cannot delete {0}:\n{1}" : "Cannot copy {0}:\n{1}";
                     await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => {
-                        Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate(format), f.Name, ex.Message), dest != null ? true : false, f, dest));
+                        Messages.Add(new FileManagementProblem(string.Format(Aapp.Translate(format), f.Name, ex.Message), dest != null, f, dest));
                     });
                 }
                 Log.Info(f.Path, ex);

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
-using static System.Net.Mime.MediaTypeNames;
 using Windows.Storage;
 using Windows.Storage.FileProperties;
 using Windows.ApplicationModel;
@@ -73,7 +72,7 @@ namespace Utilities
                 IReadOnlyList<StorageFolder> drives = r.GetFoldersAsync().AsTask().GetAwaiter().GetResult();
                 if (drives.Count == 0)
                 {
-                    Log.Trace($"no devices found");
+                    Log.Trace("no devices found");
                     return null;
                 }
                 foreach (StorageFolder f in drives)
@@ -94,7 +93,7 @@ namespace Utilities
             if (baseFolder != null)
             {
                 try { return await baseFolder.CreateFolderAsync(folder, CreationCollisionOption.OpenIfExists); }
-                catch (Exception e) { Log.Info($"failed to create folder " + folder, e); }
+                catch (Exception e) { Log.Info("failed to create folder " + folder, e); }
             }
             return null;
         }
